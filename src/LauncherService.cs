@@ -467,7 +467,7 @@ internal sealed class LauncherService {
 		byte[] publicKey = ReadSmall(Path.Combine(configDirectory, "Channel.public.xml"));
 		string publicXml = Utf8.GetString(publicKey);
 		if (publicXml.IndexOf("<D>", StringComparison.OrdinalIgnoreCase) >= 0) throw new InvalidDataException("The launcher trust file must be a public key.");
-		using (RSA rsa = new RSACng()) {
+		using (RSA rsa = RSA.Create()) {
 			rsa.FromXmlString(publicXml.Trim().TrimStart('\uFEFF'));
 			if (rsa.KeySize < 2048 || !rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) {
 				throw new InvalidDataException("The update channel signature did not verify.");
@@ -492,7 +492,7 @@ internal sealed class LauncherService {
 		byte[] publicKey = ReadSmall(Path.Combine(configDirectory, "Channel.public.xml"));
 		string publicXml = Utf8.GetString(publicKey);
 		if (publicXml.IndexOf("<D>", StringComparison.OrdinalIgnoreCase) >= 0) throw new InvalidDataException("The launcher trust file must be a public key.");
-		using (RSA rsa = new RSACng()) {
+		using (RSA rsa = RSA.Create()) {
 			rsa.FromXmlString(publicXml.Trim().TrimStart('\uFEFF'));
 			if (rsa.KeySize < 2048 || !rsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)) {
 				throw new InvalidDataException("The update channel signature did not verify.");
@@ -556,7 +556,7 @@ internal sealed class LauncherService {
 	/// timeout becomes an IOException, a WebException becomes an IOException with its message, and
 	/// everything else is rethrown.
 	/// </summary>
-	private static async Task<byte[]> Fetch(Uri uri, CancellationToken token) {
+	internal static async Task<byte[]> Fetch(Uri uri, CancellationToken token) {
 		HttpWebRequest request = CreateRequest(uri);
 		using (CancellationTokenSource attemptTimeout = CancellationTokenSource.CreateLinkedTokenSource(token))
 		using (CancellationTokenRegistration cancellation = attemptTimeout.Token.Register(request.Abort)) {
