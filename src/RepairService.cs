@@ -181,6 +181,7 @@ internal sealed class RepairService {
             }
         }
         await ParallelFetch.Run(work, token).ConfigureAwait(false);
+        Report(progress, new PatchProgress(received, total, "Verifying repaired files"));
         foreach (var item in damaged) {
             var left = DamagedPieces(PathOf(root, item.Key), item.Key, chunkBytes, token);
             if (left == null || left.Count > 0) throw new InvalidDataException("The repaired file failed its SHA-256 check: " + item.Key.path);

@@ -1,0 +1,1 @@
+Shardwake base pack stand-in
