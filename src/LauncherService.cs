@@ -1109,9 +1109,9 @@ internal sealed class LauncherService {
 	/// <summary>
 	/// Lowercase hex with no separators. Example: bytes 0xAB 0x01 give "ab01".
 	/// </summary>
-	private static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
+	internal static string Hex(byte[] bytes) { return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant(); }
 
-	private static void Report(IProgress<PatchProgress> progress, long received, long total, string message, bool isDownloading = false, double bytesPerSecond = 0) {
+	internal static void Report(IProgress<PatchProgress> progress, long received, long total, string message, bool isDownloading = false, double bytesPerSecond = 0) {
 		// A null progress sink is allowed, and reports are then dropped.
 		if (progress != null) progress.Report(new PatchProgress(received, total, message, isDownloading, bytesPerSecond));
 	}

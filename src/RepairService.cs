@@ -40,19 +40,19 @@ internal sealed class RepairService {
                 var channel = launcher.RepairChannel(build);
                 var signed = await LauncherService.Fetch(new Uri(channel, "repair.json"), token).ConfigureAwait(false);
                 var index = RepairManifestFormat.Parse(launcher.VerifySignedPayload(signed), build);
-                var damaged = new List<KeyValuePair<RepairFile, List<long>>>();
+                var damaged = new List<KeyValuePair<RepairFile, List<Piece>>>();
                 var checkTotal = index.files.Sum(file => file.size);
                 long checkedBytes = 0;
                 foreach (var file in index.files) {
                     // A valid list of applied patches differs from the build's own copy, and
                     // replacing it would forget the installed packs.
                     var pieces = file.path == RepairManifestFormat.InstalledList && launcher.HasValidPatchList(root, build)
-                        ? new List<long>()
+                        ? new List<Piece>()
                         : DamagedPieces(PathOf(root, file), file, index.chunkBytes, token);
-                    if (pieces == null) damaged.Add(new KeyValuePair<RepairFile, List<long>>(file, new List<long>()));
-                    else if (pieces.Count > 0) damaged.Add(new KeyValuePair<RepairFile, List<long>>(file, pieces));
+                    if (pieces == null) damaged.Add(new KeyValuePair<RepairFile, List<Piece>>(file, new List<Piece>()));
+                    else if (pieces.Count > 0) damaged.Add(new KeyValuePair<RepairFile, List<Piece>>(file, pieces));
                     checkedBytes += file.size;
-                    Report(progress, new PatchProgress(checkedBytes, checkTotal, "Checking " + file.path));
+                    LauncherService.Report(progress, checkedBytes, checkTotal, "Checking " + file.path);
                 }
                 long downloaded = 0;
                 if (damaged.Count > 0) {
@@ -89,14 +89,21 @@ internal sealed class RepairService {
     }
 
     /// <summary>
-    /// A file without chunks is one piece with the file's own digest; an empty one has none.
+    /// One checked and fetched span of a file with its digest.
     /// </summary>
-    private static long PieceCount(RepairFile file) {
-        return file.chunks != null ? file.chunks.LongLength : (file.size > 0 ? 1 : 0);
+    private sealed class Piece {
+        internal long Start;
+        internal long Length;
+        internal string Digest;
     }
 
-    private static long PieceBytes(RepairFile file, int chunkBytes) {
-        return file.chunks != null ? chunkBytes : file.size;
+    /// <summary>
+    /// The file's chunks, or the whole file as one piece with the file's own digest; an empty file
+    /// has none.
+    /// </summary>
+    private static IEnumerable<Piece> Pieces(RepairFile file, int chunkBytes) {
+        if (file.chunks == null) return file.size > 0 ? new[] { new Piece { Start = 0, Length = file.size, Digest = file.sha256 } } : new Piece[0];
+        return file.chunks.Select((digest, n) => new Piece { Start = (long)n * chunkBytes, Length = Math.Min(chunkBytes, file.size - (long)n * chunkBytes), Digest = digest });
     }
 
     /// <summary>
@@ -104,22 +111,18 @@ internal sealed class RepairService {
     /// file is intact; null means every piece matches but the file still differs, for example in
     /// its length, so it is damaged with nothing to fetch.
     /// </summary>
-    private static List<long> DamagedPieces(string path, RepairFile file, int chunkBytes, CancellationToken token) {
-        var damaged = new List<long>();
+    private static List<Piece> DamagedPieces(string path, RepairFile file, int chunkBytes, CancellationToken token) {
+        var damaged = new List<Piece>();
         var length = File.Exists(path) ? new FileInfo(path).Length : -1;
-        var pieceBytes = PieceBytes(file, chunkBytes);
         using (var input = length < 0 ? null : new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, BufferBytes))
         using (var whole = SHA256.Create()) {
             var buffer = new byte[BufferBytes];
-            for (long piece = 0; piece < PieceCount(file); piece++) {
-                var start = piece * pieceBytes;
-                var bytes = Math.Min(pieceBytes, file.size - start);
-                var digest = file.chunks != null ? file.chunks[piece] : file.sha256;
-                if (input == null || start + bytes > length || Digest(input, start, bytes, whole, buffer, token) != digest) damaged.Add(piece);
+            foreach (var piece in Pieces(file, chunkBytes)) {
+                if (input == null || piece.Start + piece.Length > length || Digest(input, piece, whole, buffer, token) != piece.Digest) damaged.Add(piece);
             }
             if (damaged.Count > 0) return damaged;
             whole.TransformFinalBlock(new byte[0], 0, 0);
-            return length == file.size && Hex(whole.Hash) == file.sha256 ? damaged : null;
+            return length == file.size && LauncherService.Hex(whole.Hash) == file.sha256 ? damaged : null;
         }
     }
 
@@ -127,8 +130,9 @@ internal sealed class RepairService {
     /// Hashes one piece and also feeds it to the whole-file hash, which sees every piece in order
     /// as long as none has failed.
     /// </summary>
-    private static string Digest(FileStream input, long start, long bytes, SHA256 whole, byte[] buffer, CancellationToken token) {
-        input.Position = start;
+    private static string Digest(FileStream input, Piece piece, SHA256 whole, byte[] buffer, CancellationToken token) {
+        input.Position = piece.Start;
+        var bytes = piece.Length;
         using (var sha = SHA256.Create()) {
             while (bytes > 0) {
                 token.ThrowIfCancellationRequested();
@@ -139,7 +143,7 @@ internal sealed class RepairService {
                 bytes -= count;
             }
             sha.TransformFinalBlock(new byte[0], 0, 0);
-            return Hex(sha.Hash);
+            return LauncherService.Hex(sha.Hash);
         }
     }
 
@@ -147,21 +151,21 @@ internal sealed class RepairService {
     /// Writes the marker, sizes every damaged file, fetches its damaged pieces through one shared
     /// ParallelFetch.Run and hashes each file again. Returns the bytes downloaded.
     /// </summary>
-    private static async Task<long> Mend(string root, Uri channel, int chunkBytes, List<KeyValuePair<RepairFile, List<long>>> damaged, IProgress<PatchProgress> progress, CancellationToken token) {
+    private static async Task<long> Mend(string root, Uri channel, int chunkBytes, List<KeyValuePair<RepairFile, List<Piece>>> damaged, IProgress<PatchProgress> progress, CancellationToken token) {
         using (var marker = new FileStream(Path.Combine(root, RepairManifestFormat.MarkerName), FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read)) marker.Flush(true);
-        var total = damaged.Sum(item => item.Value.Sum(piece => Math.Min(PieceBytes(item.Key, chunkBytes), item.Key.size - piece * PieceBytes(item.Key, chunkBytes))));
+        var total = damaged.Sum(item => item.Value.Sum(piece => piece.Length));
         long received = 0;
         var gate = new object();
         var rate = new DownloadRate();
         var timer = Stopwatch.StartNew();
-        Report(progress, new PatchProgress(0, total, "Repairing", true, 0));
+        LauncherService.Report(progress, 0, total, "Repairing", true, 0);
         Action<long> add = bytes => {
             lock (gate) {
                 received += bytes;
                 if (bytes > 0) rate.Add((int)bytes);
                 // Reported by elapsed time, as the update does, so the window is not flooded.
                 if (timer.ElapsedMilliseconds >= 120) {
-                    Report(progress, new PatchProgress(received, total, "Repairing", true, rate.Sample()));
+                    LauncherService.Report(progress, received, total, "Repairing", true, rate.Sample());
                     timer.Restart();
                 }
             }
@@ -173,27 +177,16 @@ internal sealed class RepairService {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var output = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) output.SetLength(file.size);
             var uri = new Uri(channel, string.Join("/", file.path.Split('/').Select(Uri.EscapeDataString)));
-            var pieceBytes = PieceBytes(file, chunkBytes);
             foreach (var piece in item.Value) {
-                var start = piece * pieceBytes;
-                var digest = file.chunks != null ? file.chunks[piece] : file.sha256;
-                work.Add(t => ParallelFetch.Range(uri, path, start, Math.Min(pieceBytes, file.size - start), file.size, digest, file.path, t, add));
+                work.Add(t => ParallelFetch.Range(uri, path, piece.Start, piece.Length, file.size, piece.Digest, file.path, t, add));
             }
         }
         await ParallelFetch.Run(work, token).ConfigureAwait(false);
-        Report(progress, new PatchProgress(received, total, "Verifying repaired files"));
+        LauncherService.Report(progress, received, total, "Verifying repaired files");
         foreach (var item in damaged) {
             var left = DamagedPieces(PathOf(root, item.Key), item.Key, chunkBytes, token);
             if (left == null || left.Count > 0) throw new InvalidDataException("The repaired file failed its SHA-256 check: " + item.Key.path);
         }
         return received;
-    }
-
-    private static string Hex(byte[] bytes) {
-        return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
-    }
-
-    private static void Report(IProgress<PatchProgress> progress, PatchProgress value) {
-        if (progress != null) progress.Report(value);
     }
 }
