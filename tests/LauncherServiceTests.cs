@@ -81,7 +81,7 @@ public class LauncherServiceTests {
             var install = TestServer.Install("b1");
             server.Launcher().Play(install);
             var log = Path.Combine(install, "game.log");
-            for (var wait = 0; wait < 100 && !File.Exists(log); wait++) Thread.Sleep(100);
+            for (var wait = 0; wait < 100 && !(File.Exists(log) && new FileInfo(log).Length > 0); wait++) Thread.Sleep(100);
             Assert.StartsWith(install, File.ReadAllText(log));
             // A configured channel makes the launch publish the ownership marker.
             Assert.True(File.Exists(Path.Combine(install, ".no_auto_update")));

@@ -41,7 +41,7 @@ internal sealed class TestServer : IDisposable {
             }
         });
         File.WriteAllText(Path.Combine(ConfigDirectory, "Channel.url.txt"), Root.AbsoluteUri);
-        File.WriteAllText(Path.Combine(ConfigDirectory, "Channel.public.xml"), Key.ToXmlString(false));
+        lock (Key) File.WriteAllText(Path.Combine(ConfigDirectory, "Channel.public.xml"), Key.ToXmlString(false));
     }
 
     internal LauncherService Launcher() { return new LauncherService(ConfigDirectory, true); }
@@ -49,7 +49,9 @@ internal sealed class TestServer : IDisposable {
     internal void Signed(string path, string payload) { Files[path] = Sign(Encoding.UTF8.GetBytes(payload), Key); }
 
     internal static byte[] Sign(byte[] payload, RSA key) {
-        var signature = key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        byte[] signature;
+        // Under Mono, one key signing on several test threads at once can give bad signatures.
+        lock (key) signature = key.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         return Encoding.UTF8.GetBytes("{\"payload\":\"" + Convert.ToBase64String(payload) + "\",\"signature\":\"" + Convert.ToBase64String(signature) + "\"}");
     }
 
