@@ -1091,7 +1091,7 @@ internal sealed class LauncherService {
 	/// Reads the whole file, up to the size cap. It throws if the file ends before its reported
 	/// length, for example when it shrinks during the read.
 	/// </summary>
-	private static byte[] ReadSmall(string path, FileShare sharing = FileShare.Read) {
+	internal static byte[] ReadSmall(string path, FileShare sharing = FileShare.Read) {
 		DemandPlain(path);
 		using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Read, sharing)) {
 			if (file.Length > MaxManifestBytes) throw new InvalidDataException("A launcher configuration or patch list is too large.");
@@ -1120,7 +1120,7 @@ internal sealed class LauncherService {
 	/// A new serializer for each call, limited to MaxManifestBytes of JSON and 16 levels of
 	/// nesting.
 	/// </summary>
-	private static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = MaxManifestBytes, RecursionLimit = 16 }; }
+	internal static JavaScriptSerializer Json() { return new JavaScriptSerializer { MaxJsonLength = MaxManifestBytes, RecursionLimit = 16 }; }
 
 	/// <summary>
 	/// Paths derived from one install root. LockForRepair fills only Root and Game, and

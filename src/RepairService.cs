@@ -15,7 +15,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 internal sealed class RepairService {
     private const int BufferBytes = 256 * 1024;
@@ -49,8 +48,7 @@ internal sealed class RepairService {
                     var pieces = file.path == RepairManifestFormat.InstalledList && launcher.HasValidPatchList(root, build)
                         ? new List<Piece>()
                         : DamagedPieces(PathOf(root, file), file, index.chunkBytes, token);
-                    if (pieces == null) damaged.Add(new KeyValuePair<RepairFile, List<Piece>>(file, new List<Piece>()));
-                    else if (pieces.Count > 0) damaged.Add(new KeyValuePair<RepairFile, List<Piece>>(file, pieces));
+                    if (pieces == null || pieces.Count > 0) damaged.Add(new KeyValuePair<RepairFile, List<Piece>>(file, pieces ?? new List<Piece>()));
                     checkedBytes += file.size;
                     LauncherService.Report(progress, checkedBytes, checkTotal, "Checking " + file.path);
                 }
@@ -70,8 +68,9 @@ internal sealed class RepairService {
     /// </summary>
     private static string InstalledBuild(string root) {
         try {
-            var text = new UTF8Encoding(false, true).GetString(File.ReadAllBytes(Path.Combine(root, "Shardwake.build.json")));
-            var info = new JavaScriptSerializer().Deserialize<LauncherService.BuildInfo>(text.TrimStart('\uFEFF'));
+            // Read as ReadInstall reads it: within the launcher's size cap and not through a reparse point.
+            var text = new UTF8Encoding(false, true).GetString(LauncherService.ReadSmall(Path.Combine(root, "Shardwake.build.json")));
+            var info = LauncherService.Json().Deserialize<LauncherService.BuildInfo>(text.TrimStart('\uFEFF'));
             return info != null && PatchContract.IsBuild(info.build) ? info.build : null;
         } catch (IOException) {
             return null;
