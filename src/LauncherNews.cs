@@ -507,14 +507,13 @@ internal sealed class NewsService {
     // section, and cancellation cannot race a file Move or Replace.
     internal async System.Threading.Tasks.Task<NewsSnapshot> LoadAsync(
             System.Threading.CancellationToken token) {
-        // Stays null if the download fails with a recoverable error, which later makes TryDecode
-        // return null and leaves the decision to the cache.
+        // Stays null if no channel is configured or the download fails with a recoverable error,
+        // which later makes TryDecode return null and leaves the decision to the cache.
         byte[] signed = null;
         try {
             token.ThrowIfCancellationRequested();
             signed = await launcher.DownloadNewsAsync(token).ConfigureAwait(false);
             token.ThrowIfCancellationRequested();
-            if (signed == null) return Snapshot(BundledNews(), NewsSource.Bundled);
         } catch (OperationCanceledException) {
             token.ThrowIfCancellationRequested();
         } catch (Exception exception) {

@@ -27,6 +27,9 @@ public class LauncherNewsTests {
             var cached = new NewsService(server.Launcher(), cache).LoadAsync(CancellationToken.None).Result;
             Assert.Equal(NewsSource.Cached, cached.Source);
             Assert.Equal("Patch 1.0.1", cached.Data.patchNotes.title);
+            // With no channel URL, nothing is downloaded and the verified copy is still shown.
+            File.Delete(Path.Combine(server.ConfigDirectory, "Channel.url.txt"));
+            Assert.Equal(NewsSource.Cached, new NewsService(server.Launcher(), cache).LoadAsync(CancellationToken.None).Result.Source);
             // A cache that fails its signature counts as missing.
             File.WriteAllText(Path.Combine(server.ConfigDirectory, "Channel.public.xml"), new System.Security.Cryptography.RSACryptoServiceProvider(2048).ToXmlString(false));
             Assert.Equal(NewsSource.Bundled, new NewsService(server.Launcher(), cache).LoadAsync(CancellationToken.None).Result.Source);
