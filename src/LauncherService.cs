@@ -518,7 +518,8 @@ internal sealed class LauncherService {
 	/// Reports bytes already staged. With a sidecar, it sums the lengths of the listed blocks, for
 	/// example 64 MiB when blocks 0 and 2 of a 100 MiB pack are done. That sum is capped at size−1
 	/// so the pack still goes through download and verification. Without a sidecar, a shorter file
-	/// counts its length, and only a full-length file that verifies counts in full.
+	/// counts the whole blocks before its last whole block, as DownloadPatchParallel trusts them,
+	/// and only a full-length file that verifies counts in full.
 	/// </summary>
 	private static long AvailableStagedBytes(string stagePath, Pack pack, CancellationToken token) {
 		DemandPlain(stagePath);
@@ -531,7 +532,7 @@ internal sealed class LauncherService {
 				confirmed += BlockLength(pack, block);
 			return Math.Min(confirmed, pack.size - 1);
 		}
-		if (length < pack.size) return length;
+		if (length < pack.size) return Math.Max(0, length / PackBlockBytes - 1) * PackBlockBytes;
 		// A complete legacy .part may have an interrupted rename afterwards.
 		// The file must verify before it is treated as fully transferred.
 		if (length != pack.size || !VerifyDiskPack(stagePath, pack, token)) return 0;
