@@ -159,7 +159,7 @@ internal static class RepairManifestFormat {
                     }
                 }
             }
-            if (file.path == "patches/release-dependencies.pck") {
+            if (file.path == "patches/" + PatchContract.BundledPack) {
                 dependencies = file;
             }
         }
@@ -170,10 +170,10 @@ internal static class RepairManifestFormat {
         }
         // The alpha build's dependency pack is required with its exact digest,
         // not by trust of all patches/*.
-        if (expectedBuild == "20261203-190711") {
+        if (expectedBuild == PatchContract.BundledBase) {
             if (!paths.Contains(InstalledList) || dependencies == null ||
-                    dependencies.size != 50390180L ||
-                    dependencies.sha256 != "79b8ac8e22a68ebb29337524b6b936fa445f56651874a091e00c591839fa8417") {
+                    dependencies.size != PatchContract.BundledSize ||
+                    dependencies.sha256 != PatchContract.BundledHash) {
                 throw new InvalidDataException("The repair index is missing the verified bundled alpha dependency.");
             }
         }

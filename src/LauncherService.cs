@@ -840,7 +840,7 @@ internal sealed class LauncherService {
 		// Every ancestor up to the drive root is checked, so a junction anywhere above the install
 		// is rejected.
 		for (DirectoryInfo parent = new DirectoryInfo(root); parent != null; parent = parent.Parent) DemandPlain(parent.FullName);
-		string repairPath = Path.Combine(root, ".shardwake-repair.pending");
+		string repairPath = Path.Combine(root, RepairManifestFormat.MarkerName);
 		DemandPlain(repairPath);
 		if (File.Exists(repairPath)) throw new IOException("Finish Verify & Repair before updating or playing this installation.");
 		string game = Path.Combine(root, "Shardwake.exe");
@@ -870,7 +870,7 @@ internal sealed class LauncherService {
 			Utf8.GetString(ReadSmall(place.InstalledPath, FileShare.Read | FileShare.Delete)));
 		// The list must name the same base build and a version of at most 80 characters. Its
 		// patches go through the same checks as feed packs, so a missing patches field throws.
-		if (installed == null || installed.@base != place.Build || installed.launcherSequence < 0 || installed.version == null || installed.version.Length > 80) {
+		if (installed == null || installed.@base != place.Build || installed.launcherSequence < 0 || installed.version == null || installed.version.Length > PatchContract.MaxIdentifierLength) {
 			throw new InvalidDataException("The local patch state does not match the installed base build.");
 		}
 		ValidatePacks(installed.patches);
@@ -878,19 +878,19 @@ internal sealed class LauncherService {
 	}
 
 	private static Pack[] Required(string build) {
-		// Only the one build identifier written here has a bundled required pack, whose name, size
-		// and hash are fixed below. Every other build gets an empty array.
-		if (build != "20261203-190711") return new Pack[0];
+		// Only PatchContract.BundledBase has a bundled required pack, whose name, size and hash
+		// PatchContract fixes. Every other build gets an empty array.
+		if (build != PatchContract.BundledBase) return new Pack[0];
 		return new[] {
-			new Pack { file = "release-dependencies.pck", size = 50390180,
-				sha256 = "79b8ac8e22a68ebb29337524b6b936fa445f56651874a091e00c591839fa8417" }
+			new Pack { file = PatchContract.BundledPack, size = PatchContract.BundledSize,
+				sha256 = PatchContract.BundledHash }
 		};
 	}
 
 	private static void ValidatePacks(Pack[] packs) {
 		// A null list or more than 2048 entries is rejected. Every pack needs a valid name, a size
 		// of at least 4 and a valid hash, and names must be unique regardless of case.
-		if (packs == null || packs.Length > 2048) throw new InvalidDataException("The patch list is invalid.");
+		if (packs == null || packs.Length > PatchContract.MaxPacks) throw new InvalidDataException("The patch list is invalid.");
 		HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 		foreach (Pack pack in packs) {
 			if (pack == null || !PatchContract.IsPackName(pack.file) || pack.size < 4 || !PatchContract.IsSha256(pack.sha256) || !names.Add(pack.file)) {
