@@ -214,7 +214,6 @@ internal sealed class LauncherService {
 					Report(progress, totalBytes, downloadTotal, totalBytes > 0 ? "Resuming update" : "Preparing update");
 					foreach (PatchTransfer transfer in plan.Downloads) {
 						Pack pack = transfer.Pack;
-						Action<long, bool, double> reportPack = null;
 						// before is the byte count of all earlier packs, so each pack's own
 						// progress is offset into the overall figure. Example: 20 bytes into a
 						// second pack after a 100-byte first pack reports 120.
@@ -226,8 +225,8 @@ internal sealed class LauncherService {
 						if (transfer.AvailableBytes < pack.size) {
 							await DownloadPatchParallel(
 								new Uri(plan.Channel, pack.file), transfer.StagePath, pack, token,
-								reportPack ?? (reportPack = (bytes, downloading, bytesPerSecond) => Report(progress, before + bytes, downloadTotal,
-									(downloading ? "Downloading " : "Verifying ") + pack.file, downloading, bytesPerSecond))).ConfigureAwait(false);
+								(bytes, downloading, bytesPerSecond) => Report(progress, before + bytes, downloadTotal,
+									(downloading ? "Downloading " : "Verifying ") + pack.file, downloading, bytesPerSecond)).ConfigureAwait(false);
 						}
 						pending.Add(new KeyValuePair<Pack, string>(pack, transfer.StagePath));
 						// Snaps the running total to the exact pack size, whatever the block-level
