@@ -17,6 +17,7 @@ using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 // One signed snapshot. Every authored timestamp is RFC 3339 UTC and remains
@@ -505,8 +506,8 @@ internal sealed class NewsService {
 
     // The complete authenticate/compare/write decision is one critical
     // section, and cancellation cannot race a file Move or Replace.
-    internal async System.Threading.Tasks.Task<NewsSnapshot> LoadAsync(
-            System.Threading.CancellationToken token) {
+    internal async Task<NewsSnapshot> LoadAsync(
+            CancellationToken token) {
         // Stays null if no channel is configured or the download fails with a recoverable error,
         // which later makes TryDecode return null and leaves the decision to the cache.
         byte[] signed = null;
@@ -557,7 +558,7 @@ internal sealed class NewsService {
         return cached != null && (live == null ||
             cached.Data.PublishedUtc > live.Data.PublishedUtc ||
             (cached.Data.PublishedUtc == live.Data.PublishedUtc &&
-                !System.Linq.Enumerable.SequenceEqual(cached.Payload, live.Payload)));
+                !cached.Payload.SequenceEqual(live.Payload)));
     }
 
     // The signed envelope is the source of truth. The payload's
@@ -683,7 +684,7 @@ internal sealed class NewsService {
     /// built-in news.
     /// </summary>
     private static bool IsRecoverable(Exception e) {
-        return e is System.IO.IOException || e is System.IO.InvalidDataException ||
+        return e is IOException || e is InvalidDataException ||
             e is UnauthorizedAccessException ||
             e is System.Security.SecurityException ||
             e is System.Security.Cryptography.CryptographicException ||
