@@ -15,7 +15,7 @@ internal static partial class PatchContract {
 	internal static bool HasReadablePackDirectory(Stream source, bool checkEntries = false) {
 		// The ASCII tag GDPC read as a little-endian integer.
 		const uint Magic = 0x43504447;
-		const uint Version = 2;
+		const uint Version2 = 2;
 		const uint Version3 = 3;
 		const uint Version4 = 4;
 		const uint Sparse = 1;
@@ -30,26 +30,26 @@ internal static partial class PatchContract {
 		source.Position = 0;
 		using (var reader = new BinaryReader(source, Encoding.UTF8, true)) {
 			if (reader.ReadUInt32() != Magic) return false;
-			uint pack = reader.ReadUInt32();
-			if (pack != Version && pack != Version3 && pack != Version4) return false;
+			uint version = reader.ReadUInt32();
+			if (version != Version2 && version != Version3 && version != Version4) return false;
 			source.Position = HeaderSize;
 			uint flags = reader.ReadUInt32();
 			ulong size = reader.ReadUInt64();
 			// Version 2 stores no directory offset; its directory starts right after the pack
 			// info, at byte 96.
-			ulong offset = pack == Version ? (ulong)(HeaderSize + PackInfoSize)
+			ulong offset = version == Version2 ? (ulong)(HeaderSize + PackInfoSize)
 			: reader.ReadUInt64();
 			if (size > (ulong)length || offset < HeaderSize + PackInfoSize
 			|| offset > (ulong)(length - 4)) return false;
-			if (pack != Version && (flags & Relative) == 0 && offset < size) return false;
+			if (version != Version2 && (flags & Relative) == 0 && offset < size) return false;
 			source.Position = (long)offset;
 			uint files = reader.ReadUInt32();
 			// In version 2, a size past the directory start marks where entries must end;
 			// otherwise they may run to the stream end.
-			long dataEnd = pack == Version && size > offset ? (long)size : length;
+			long dataEnd = version == Version2 && size > offset ? (long)size : length;
 			long remaining = dataEnd - source.Position;
 			// Each entry takes at least 40 bytes, so 400 bytes left allows at most 10 files.
-			if (remaining < 0 || files > (ulong)(remaining / DirectoryEntrySize)) return false;
+			if (remaining < 0 || files > remaining / DirectoryEntrySize) return false;
 			// Sparse packs skip the entry walk and pass on the count check alone.
 			if (!checkEntries || (flags & Sparse) != 0) return true;
 			for (uint file = 0; file < files; file++) {
