@@ -99,9 +99,9 @@ internal static class ParallelFetch
     // reported for the attempt is taken back, and only that range is retried after
     // a growing delay, up to MaxAttempts tries. Errors that are not transient fail
     // immediately.
-    private sealed class ShaMismatch : Exception
+    private sealed class RejectedRange : Exception
     {
-        internal ShaMismatch(string message) : base(message) { }
+        internal RejectedRange(string message) : base(message) { }
     }
 
     internal static async Task Range(Uri uri, string targetPath, long start, long length, long totalSize, string sha, string label, CancellationToken token, Action<long> add)
@@ -124,7 +124,7 @@ internal static class ParallelFetch
                 // Checked before classifying, so a caller cancellation, also an
                 // OperationCanceledException, is rethrown rather than retried.
                 token.ThrowIfCancellationRequested();
-                bool transient = ex is IOException || ex is WebException || ex is OperationCanceledException || ex is ObjectDisposedException || ex is ShaMismatch;
+                bool transient = ex is IOException || ex is WebException || ex is OperationCanceledException || ex is ObjectDisposedException || ex is RejectedRange;
                 if (!transient || attempt >= MaxAttempts) throw new IOException("Download of " + label + " stopped after " + attempt.ToString(CultureInfo.InvariantCulture) + " tries; press the button again to resume. " + ex.Message, ex);
                 // The delay is min(30, 2^min(attempt,5)) seconds: attempts 1 to 4 wait 2, 4, 8 and
                 // 16 seconds, and from attempt 5 on the wait is 32 capped to 30.
@@ -165,11 +165,11 @@ internal static class ParallelFetch
                     // "bytes 0-999/5000".
                     string requestedRange = string.Format(CultureInfo.InvariantCulture, "bytes {0}-{1}/{2}", start, checked(start + length - 1), totalSize);
                     if (raw.StatusCode != HttpStatusCode.PartialContent || !string.Equals(raw.Headers["Content-Range"], requestedRange, StringComparison.OrdinalIgnoreCase))
-                        throw new ShaMismatch("The download server did not return the requested byte range (asked " + requestedRange + ", got HTTP " + ((int)raw.StatusCode).ToString(CultureInfo.InvariantCulture) + " '" + (raw.Headers["Content-Range"] ?? "no Content-Range") + "', length " + raw.ContentLength.ToString(CultureInfo.InvariantCulture) + ", cache " + (raw.Headers["cf-cache-status"] ?? "-") + ").");
+                        throw new RejectedRange("The download server did not return the requested byte range (asked " + requestedRange + ", got HTTP " + ((int)raw.StatusCode).ToString(CultureInfo.InvariantCulture) + " '" + (raw.Headers["Content-Range"] ?? "no Content-Range") + "', length " + raw.ContentLength.ToString(CultureInfo.InvariantCulture) + ", cache " + (raw.Headers["cf-cache-status"] ?? "-") + ").");
                     // ContentLength is -1 when the server sends none, so the check is skipped and
                     // the read loop enforces the length instead.
                     if (raw.ContentLength >= 0 && raw.ContentLength != length)
-                        throw new ShaMismatch("The download range has an unexpected length (" + raw.ContentLength.ToString(CultureInfo.InvariantCulture) + " for " + requestedRange + ").");
+                        throw new RejectedRange("The download range has an unexpected length (" + raw.ContentLength.ToString(CultureInfo.InvariantCulture) + " for " + requestedRange + ").");
                     using (var stream = raw.GetResponseStream())
                     using (var file = new FileStream(targetPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, BufferBytes, true))
                     {
@@ -200,7 +200,7 @@ internal static class ParallelFetch
                         hash.TransformFinalBlock(new byte[0], 0, 0);
                         // The hex digest is lowercased and compared with sha as given, so sha must
                         // be lowercase hex without separators to match.
-                        if (BitConverter.ToString(hash.Hash).Replace("-", "").ToLowerInvariant() != sha) throw new ShaMismatch("A downloaded piece failed its signed SHA-256.");
+                        if (BitConverter.ToString(hash.Hash).Replace("-", "").ToLowerInvariant() != sha) throw new RejectedRange("A downloaded piece failed its signed SHA-256.");
                     }
                 }
             }
