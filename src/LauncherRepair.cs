@@ -15,7 +15,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
-// Repair is intentionally separate from PatchManifest: its input is a build on
+// Repair is intentionally separate from LauncherService.Manifest: its input is a build on
 // disk, not an update channel.
 internal sealed class RepairIndex {
     public int schema {
