@@ -531,7 +531,7 @@ internal sealed class LauncherService {
 				confirmed += BlockLength(pack, block);
 			return Math.Min(confirmed, pack.size - 1);
 		}
-		if (length < pack.size) return Math.Max(0, length / PackBlockBytes - 1) * PackBlockBytes;
+		if (length < pack.size) return TrustedLegacyBlocks(length) * PackBlockBytes;
 		// A complete legacy .part may have an interrupted rename afterwards.
 		// The file must verify before it is treated as fully transferred.
 		if (length != pack.size || !VerifyDiskPack(stagePath, pack, token)) return 0;
@@ -650,7 +650,7 @@ internal sealed class LauncherService {
 				} else {
 					// Only blocks before the last whole block are trusted. Example: a 100 MiB file
 					// gives 100/32 = 3, so blocks 0 and 1 are marked and block 2 is fetched again.
-					for (long b = 0; b + 1 < length / PackBlockBytes; b += 1) done.Add(b);
+					for (long b = 0; b < TrustedLegacyBlocks(length); b += 1) done.Add(b);
 				}
 			}
 			// Remember which blocks are trusted.
@@ -819,6 +819,14 @@ internal sealed class LauncherService {
 		// Ceiling division. ValidatePacks requires a size of at least 4, so every pack has at
 		// least one block.
 		return (pack.size + PackBlockBytes - 1) / PackBlockBytes;
+	}
+
+	/// <summary>
+	/// How many leading blocks of a legacy stage without a sidecar are trusted, shared by
+	/// AvailableStagedBytes and DownloadPatchParallel so the planned resume matches the download.
+	/// </summary>
+	private static long TrustedLegacyBlocks(long length) {
+		return Math.Max(0, length / PackBlockBytes - 1);
 	}
 
 	private static long BlockLength(Pack pack, long n) {
